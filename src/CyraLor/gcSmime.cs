@@ -347,7 +347,7 @@ namespace CyraLor
                             var format = FormatOptions.Default.Clone();
                             // Expunge permanently removes any message in this folder that is
                             // flagged \Deleted.
-                            selfolder.Append(format, mimemessage, MailKit.MessageFlags.Recent);
+                            selfolder.Append(format, new MailKit.AppendRequest(mimemessage, MailKit.MessageFlags.Recent));
                             selfolder.Expunge();                                
                         }
                     }                   

@@ -1,0 +1,33 @@
+using System;
+using MailKit.Net.Imap;
+using MailKit.Security;
+
+namespace CyraLor
+{
+	public class gcImap
+	{
+		/// <summary>
+		/// Connects (idossl: SSL on connect, else STARTTLS when offered) and logs in. Returns the
+		/// client, or null after reporting the error to the window with 0x000C.
+		/// </summary>
+		public static ImapClient ImapConnect9(gcSource.SourceConnectbase sc)
+		{
+			ImapClient client = new ImapClient();
+			try
+			{
+				int port;
+				if (!int.TryParse(sc.iport, out port))
+					port = sc.idossl ? 993 : 143;
+				client.Connect(sc.ihost, port, sc.idossl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
+				client.Authenticate(sc.iuser, sc.ipassword);
+				return client;
+			}
+			catch (Exception ex)
+			{
+				client.Dispose();
+				gcSource.SendWMCopyData(0x000C, "ImapConnect9: " + ex.Message, sc);
+				return null;
+			}
+		}
+	}
+}
