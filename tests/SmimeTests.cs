@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+// Certificates for alice (sender) and bob (recipient), made by openssl and put with their keys
+// into a Mono certificate store of their own (XDG_CONFIG_HOME), as the user's personal store.
+public class Certificates
+{
+	public readonly string Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+	public Certificates()
+	{
+		Directory.CreateDirectory(Dir);
+		foreach (string user in new[] { "alice", "bob" })
+		{
+			string name = Path.Combine(Dir, user);
+			Host.Run("openssl", Dir, "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2",
+				"-subj", "/CN=" + user + "@example.com/emailAddress=" + user + "@example.com", "-keyout", name + ".key", "-out", name + ".crt");
+			Host.Run("openssl", Dir, "pkcs12", "-export", "-in", name + ".crt", "-inkey", name + ".key", "-out", name + ".pfx",
+				"-passout", "pass:pw", "-certpbe", "PBE-SHA1-3DES", "-keypbe", "PBE-SHA1-3DES", "-macalg", "sha1");
+			Host.Run("certmgr", Dir, "-add", "-c", "My", name + ".crt");
+			Host.Run("certmgr", Dir, "-importKey", "-c", "-p", "pw", "My", name + ".pfx");
+		}
+	}
+}
+
+public class SmimeTests : IClassFixture<Certificates>
+{
+	readonly Certificates certs;
+	public SmimeTests(Certificates certs) { this.certs = certs; }
+
+	[Fact]
+	public void SignedMessageIsMultipartSigned()
+	{
+		var sm = Host.Message("signed");
+		sm.isigned = true;
+		string output = Host.Job("SendMime", Host.Connection(), sm, certs.Dir);
+		Assert.Contains("Content-Type: multipart/signed;", output);
+		Assert.Contains("protocol=\"application/pkcs7-signature\"", output);
+		Assert.EndsWith("wParam=0: finished", Host.Window(output).Single());
+	}
+
+	[Fact]
+	public void EncryptedMessageDecryptsWithTheRecipientsKey()
+	{
+		var sm = Host.Message("encrypted");
+		sm.iencrypt = true;
+		string output = Host.Job("SendMime", Host.Connection(), sm, certs.Dir);
+		Assert.Contains("Content-Type: application/pkcs7-mime; smime-type=enveloped-data;", output);
+		Assert.DoesNotContain("plain body", output);
+		string eml = Path.Combine(certs.Dir, "encrypted.eml");
+		File.WriteAllText(eml, output.Substring(output.IndexOf("\nFrom: ") + 1));
+		string body = Host.Run("openssl", certs.Dir, "smime", "-decrypt", "-in", eml, "-inkey", Path.Combine(certs.Dir, "bob.key"));
+		Assert.Contains("plain body", body);
+	}
+
+	[Theory]
+	[InlineData("dave@example.com", "bob@example.com", true)]
+	[InlineData("alice@example.com", "bob@example.com, dave@example.com", false)]
+	public void MissingCertificateGivesNoMessage(string from, string to, bool signedOnly)
+	{
+		var sm = Host.Message("no certificate");
+		sm.ifrom = from;
+		sm.ito = to;
+		sm.isigned = signedOnly;
+		sm.iencrypt = !signedOnly;
+		string output = Host.Job("SendMime", Host.Connection(), sm, certs.Dir);
+		string[] window = Host.Window(output);
+		Assert.Contains("wParam=12: HandleSMIME: ", window[0]);
+		Assert.Contains("Kein Zertifkat", window[0]);
+		Assert.EndsWith("wParam=12: Erro Send ", window[1]);
+		Assert.DoesNotContain("Content-Type:", output);
+	}
+}
