@@ -19,6 +19,8 @@ public class MessageTests
 		string image = Path.Combine(dir, "logo.png"), attachment = Path.Combine(dir, "Bericht 1.txt");
 		File.WriteAllBytes(image, new byte[] { 137, 80, 78, 71 });
 		File.WriteAllText(attachment, "report");
+		string mail = Path.Combine(dir, "mail.eml");
+		File.WriteAllText(mail, "From: c@example.com\r\nSubject: inner\r\n\r\ninner body\r\n");
 		var sm = Host.Message("Grüße");
 		sm.ipriority = priority;
 		sm.ito = "a@example.com, Bob <b@example.com>";
@@ -27,7 +29,7 @@ public class MessageTests
 		sm.ireplyto = "reply@example.com";
 		sm.idisponotify = "notify@example.com";
 		sm.ibodyhtml = "<p>Hi</p><img src=\"" + image + "\"><img src=\"http://example.com/x.png\">";
-		sm.iattachments = attachment;
+		sm.iattachments = attachment + ";" + mail;
 
 		string result = gcSmime.SendMime(Host.Write(Host.Connection()), Host.Write(sm));
 
@@ -45,7 +47,8 @@ public class MessageTests
 		MimePart png = m.BodyParts.OfType<MimePart>().Single(p => p.ContentType.MimeType == "image/png");
 		Assert.Contains("src=\"cid:" + png.ContentId + "\"", m.HtmlBody);
 		Assert.Contains("src=\"http://example.com/x.png\"", m.HtmlBody);
-		Assert.Equal("Bericht%201.txt", m.Attachments.Single().ContentDisposition.FileName);
+		Assert.Equal(new[] { "Bericht%201.txt", "mail.eml" }, m.Attachments.Select(a => a.ContentDisposition.FileName));
+		Assert.Equal("inner", ((MessagePart)m.Attachments.Last()).Message.Subject);
 		Assert.All(m.BodyParts.OfType<TextPart>(), p => Assert.Equal(ContentEncoding.QuotedPrintable, p.ContentTransferEncoding));
 	}
 

@@ -54,13 +54,20 @@ public class ServerTests
 		Received(Servers + "/smtp", subject);
 	}
 
-	[Fact]
-	public void NothingListeningReportsAnErrorAndNoEml()
+	[Theory]
+	[InlineData("SendMime")]
+	[InlineData("SentOutBox")]
+	public void NothingListeningReportsAnErrorAndNoEml(string verb)
 	{
 		var sm = Host.Message("refused");
 		sm.isendit = true;
-		string[] window = Host.Window(Host.Job("SendMime", Host.Connection("1"), sm));
+		sm.imessagefile = gcTools.TempFileName(".eml");
+		File.WriteAllText(sm.imessagefile, "From: alice@example.com\r\nSubject: refused\r\n\r\nsaved\r\n");
+		string output = Host.Job(verb, Host.Connection("1"), sm);
+		string[] window = Host.Window(output);
 		Assert.Contains("wParam=12: ConnectAndSend: ", window[0]);
-		Assert.DoesNotContain(window, l => l.Contains("wParam=1:"));
+		Assert.EndsWith("wParam=12: Erro Send ", window.Last());
+		Assert.DoesNotContain(window, l => l.Contains("wParam=1:") || l.Contains("finished"));
+		Assert.DoesNotContain("Subject:", output);
 	}
 }

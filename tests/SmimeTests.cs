@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Certificates for alice (sender) and bob (recipient), made by openssl and put with their keys
+// Certificates for alice (sender), bob and carol (recipients), made by openssl and put with their keys
 // into a Mono certificate store of their own (XDG_CONFIG_HOME), as the user's personal store.
 public class Certificates
 {
@@ -12,7 +12,7 @@ public class Certificates
 	public Certificates()
 	{
 		Directory.CreateDirectory(Dir);
-		foreach (string user in new[] { "alice", "bob" })
+		foreach (string user in new[] { "alice", "bob", "carol" })
 		{
 			string name = Path.Combine(Dir, user);
 			Host.Run("openssl", Dir, "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2",
@@ -38,21 +38,23 @@ public class SmimeTests : IClassFixture<Certificates>
 		string output = Host.Job("SendMime", Host.Connection(), sm, certs.Dir);
 		Assert.Contains("Content-Type: multipart/signed;", output);
 		Assert.Contains("protocol=\"application/pkcs7-signature\"", output);
+		Assert.Contains("micalg=sha-256", output);
 		Assert.EndsWith("wParam=0: finished", Host.Window(output).Single());
 	}
 
 	[Fact]
-	public void EncryptedMessageDecryptsWithTheRecipientsKey()
+	public void EncryptedMessageDecryptsWithEachRecipientsAndTheSendersKey()
 	{
 		var sm = Host.Message("encrypted");
+		sm.icc = "carol@example.com";
 		sm.iencrypt = true;
 		string output = Host.Job("SendMime", Host.Connection(), sm, certs.Dir);
 		Assert.Contains("Content-Type: application/pkcs7-mime; smime-type=enveloped-data;", output);
 		Assert.DoesNotContain("plain body", output);
 		string eml = Path.Combine(certs.Dir, "encrypted.eml");
 		File.WriteAllText(eml, output.Substring(output.IndexOf("\nFrom: ") + 1));
-		string body = Host.Run("openssl", certs.Dir, "smime", "-decrypt", "-in", eml, "-inkey", Path.Combine(certs.Dir, "bob.key"));
-		Assert.Contains("plain body", body);
+		foreach (string user in new[] { "bob", "carol", "alice" })
+			Assert.Contains("plain body", Host.Run("openssl", certs.Dir, "smime", "-decrypt", "-in", eml, "-inkey", Path.Combine(certs.Dir, user + ".key")));
 	}
 
 	[Theory]

@@ -7,6 +7,7 @@ using MimeKit.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Runtime.InteropServices;
@@ -92,17 +93,18 @@ namespace CyraLor
                         if (sm.isigned | sm.iencrypt)
                         {                            
                             if (sm.iencrypt)
-                                message.Body = ApplicationPkcs7Mime.Encrypt(ctx, message.To.Mailboxes, message.Body);
+                                message.Body = ApplicationPkcs7Mime.Encrypt(ctx, message.To.Mailboxes.Concat(message.Cc.Mailboxes).Concat(message.Bcc.Mailboxes).Concat(message.From.Mailboxes), message.Body);
                             else
-                                message.Body = MultipartSigned.Create(ctx, myfrom, DigestAlgorithm.Sha1, message.Body);
+                                message.Body = MultipartSigned.Create(ctx, myfrom, DigestAlgorithm.Sha256, message.Body);
                         }
                     }
                     // The serialized message is the result. It is captured after signing or
-                    // encryption and before sending.
+                    // encryption and before sending; a failed send empties it.
                     rest = message.ToString();
                     if (sm.isendit)
                     {
-                        ConnectAndSend(sc, sm, message);                        
+                        if (ConnectAndSend(sc, sm, message) == "")
+                            rest = "";
                     }
                 }
                 else
@@ -140,7 +142,8 @@ namespace CyraLor
                 rest = message.ToString();
                 if (sm.isendit)
                 {
-                    ConnectAndSend(sc, sm, message);
+                    if (ConnectAndSend(sc, sm, message) == "")
+                        rest = "";
                 } 
 
             }
@@ -246,7 +249,7 @@ namespace CyraLor
 
                 // The body parts exist only after ToMessageBody. Their encoding must be fixed
                 // before signing, because the signature covers the encoded content.
-                foreach (MimePart attachpart in message.BodyParts)
+                foreach (MimePart attachpart in message.BodyParts.OfType<MimePart>())
                 {
                     if (attachpart.ContentType.MediaType == "text")
                         attachpart.ContentTransferEncoding = ContentEncoding.QuotedPrintable;
@@ -325,13 +328,17 @@ namespace CyraLor
                 
             try
             {
-                ImapClient client = gcImap.ImapConnect9(sc);                
+                using (ImapClient client = gcImap.ImapConnect9(sc))
                 if (client!=null)
                 {                    
                     MailKit.IMailFolder selfolder = null;
                     if (IsImapSpecialfolder(client))
                     {
-                        selfolder = client.GetFolder(sm.imboxsent);
+                        try
+                        {
+                            selfolder = client.GetFolder(sm.imboxsent);
+                        }
+                        catch (MailKit.FolderNotFoundException) { }
                         if (selfolder == null)
                             selfolder = client.GetFolder(MailKit.SpecialFolder.Sent);
                     }
@@ -450,8 +457,8 @@ namespace CyraLor
             string rest = string.Empty;
             gcSource.SourceConnect sc = gcSource.DeserializeXmlToObject<gcSource.SourceConnect>(File.ReadAllText(SourceFileN));
             gcSource.SourceMessage sm = gcSource.DeserializeXmlToObject<gcSource.SourceMessage>(File.ReadAllText(SMIMEFileN));            
-            // HandleOutbox always returns "End", so this call always reports "finished". Failures
-            // show up only as code 0x000C messages.
+            // HandleOutbox returns "End" once the message is sent, and an empty result when loading
+            // or sending it failed; those failures have already been reported with code 0x000C.
             rest = HandleOutbox(sc, sm);            
             if (rest != "")
             {
@@ -479,11 +486,14 @@ namespace CyraLor
                         //Rückgabe mit Zeilenumbruch getrennt: Pfad, Benutzer, Position
                         gcSource.SendWMCopyData(4, myret + "\n"+sc.iuser+"\n"+sm.ifilepos, sc);
                     }
+                    else
+                        return "";
                 }
             }
             catch (Exception ex)
             {
                 gcSource.SendWMCopyData(0x000C, "HandleOutbox: " + ex.Message, sc);
+                return "";
             }
             return "End";
         }       
