@@ -8,7 +8,7 @@ namespace CyraLor
 	{
 		/// <summary>
 		/// Connects (idossl: SSL on connect, else STARTTLS when offered) and logs in. Returns the
-		/// client, or null after reporting the error to the window with 0x000C.
+		/// client, or null after reporting the error to the window with wParam_Error.
 		/// </summary>
 		public static ImapClient ImapConnect9(gcSource.SourceConnectbase sc)
 		{
@@ -25,7 +25,7 @@ namespace CyraLor
 			catch (Exception ex)
 			{
 				client.Dispose();
-				gcSource.SendWMCopyData(0x000C, "ImapConnect9: " + ex.Message, sc);
+				gcSource.SendWMCopyData(gcSource.wParam_Error, "ImapConnect9: " + ex.Message, sc);
 				return null;
 			}
 		}

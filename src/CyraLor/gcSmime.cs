@@ -39,15 +39,15 @@ namespace CyraLor
             {
                 rest = HandleNormal(sc, sm);
             }
-            // The window gets code 0x0000 on success and 0x000C on failure. Failures inside the
+            // The window gets wParam_Finish on success and wParam_Error on failure. Failures inside the
             // handlers have already been reported with their own text.
             if (rest != "")
             {
-                gcSource.SendWMCopyData(0x0000, "finished", sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Finish, "finished", sc);
             }
             else
             {
-                gcSource.SendWMCopyData(0x000C, "Erro Send ", sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "Erro Send ", sc);
             }
 
             return rest;
@@ -116,7 +116,7 @@ namespace CyraLor
             }
             catch (Exception ex)
             {
-                gcSource.SendWMCopyData(0x000C, "HandleSMIME: " + ex.Message, sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "HandleSMIME: " + ex.Message, sc);
             }
             return rest;
         }
@@ -149,7 +149,7 @@ namespace CyraLor
             }
             catch (Exception ex)
             {
-                gcSource.SendWMCopyData(0x000C, "HandleSMIME: " + ex.Message, sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "HandleSMIME: " + ex.Message, sc);
             }
 
             return rest;           
@@ -259,7 +259,7 @@ namespace CyraLor
             }
             catch (Exception ex)
             {
-                gcSource.SendWMCopyData(0x000C, "CreateMessageAndGetBody " + ex.Message, sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "CreateMessageAndGetBody " + ex.Message, sc);
                 // Null tells the callers that building failed and the error was already sent.
                 return null;
             }
@@ -367,7 +367,7 @@ namespace CyraLor
             }
             catch (Exception ex)
             {
-                gcSource.SendWMCopyData(0x000C, "AddToMBoxSent: " + ex.Message, sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "AddToMBoxSent: " + ex.Message, sc);
             }
 
             // Errors only reach the window, so the result is always true.
@@ -424,18 +424,18 @@ namespace CyraLor
             }
             catch (Exception ex)
             {
-                gcSource.SendWMCopyData(0x000C, "ConnectAndSend: " + ex.Message, sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "ConnectAndSend: " + ex.Message, sc);
                 // An empty result means the send failed and no .eml file was written.
                 return "";
             }
             //Temporär abspeichern Pfad wird als Rückgabe benutzt
             myfile = Path.GetTempPath() + Guid.NewGuid().ToString() + ".eml"; 
-            // The temp file is not deleted here. Its path is reported with code 1 and returned to
+            // The temp file is not deleted here. Its path is reported with wParam_Send and returned to
             // the caller.
             mimemessage.WriteTo(myfile);
 
             //Dateiname als Information an Programm senden
-            gcSource.SendWMCopyData(1, myfile, sc);
+            gcSource.SendWMCopyData(gcSource.wParam_Send, myfile, sc);
             return myfile;
         }
 
@@ -458,15 +458,15 @@ namespace CyraLor
             gcSource.SourceConnect sc = gcSource.DeserializeXmlToObject<gcSource.SourceConnect>(File.ReadAllText(SourceFileN));
             gcSource.SourceMessage sm = gcSource.DeserializeXmlToObject<gcSource.SourceMessage>(File.ReadAllText(SMIMEFileN));            
             // HandleOutbox returns "End" once the message is sent, and an empty result when loading
-            // or sending it failed; those failures have already been reported with code 0x000C.
+            // or sending it failed; those failures have already been reported with wParam_Error.
             rest = HandleOutbox(sc, sm);            
             if (rest != "")
             {
-                gcSource.SendWMCopyData(0x0000, "finished", sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Finish, "finished", sc);
             }
             else
             {
-                gcSource.SendWMCopyData(0x000C, "Erro Send ", sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "Erro Send ", sc);
             }
             return rest;
         }
@@ -484,7 +484,7 @@ namespace CyraLor
                     if (myret != "" && File.Exists(myret))
                     {
                         //Rückgabe mit Zeilenumbruch getrennt: Pfad, Benutzer, Position
-                        gcSource.SendWMCopyData(4, myret + "\n"+sc.iuser+"\n"+sm.ifilepos, sc);
+                        gcSource.SendWMCopyData(gcSource.wParam_file, myret + "\n"+sc.iuser+"\n"+sm.ifilepos, sc);
                     }
                     else
                         return "";
@@ -492,7 +492,7 @@ namespace CyraLor
             }
             catch (Exception ex)
             {
-                gcSource.SendWMCopyData(0x000C, "HandleOutbox: " + ex.Message, sc);
+                gcSource.SendWMCopyData(gcSource.wParam_Error, "HandleOutbox: " + ex.Message, sc);
                 return "";
             }
             return "End";
