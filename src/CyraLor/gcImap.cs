@@ -10,7 +10,7 @@ namespace CyraLor
 		/// Connects (idossl: SSL on connect, else STARTTLS when offered) and logs in. Returns the
 		/// client, or null after reporting the error to the window with wParam_Error.
 		/// </summary>
-		public static ImapClient ImapConnect9(gcSource.SourceConnectbase sc)
+		public static ImapClient ImapConnect(gcSource.SourceConnectbase sc)
 		{
 			ImapClient client = new ImapClient();
 			try
@@ -25,7 +25,7 @@ namespace CyraLor
 			catch (Exception ex)
 			{
 				client.Dispose();
-				gcSource.SendWMCopyData(gcSource.wParam_Error, "ImapConnect9: " + ex.Message, sc);
+				gcSource.SendWMCopyData(gcSource.wParam_Error, "ImapConnect: " + ex.Message, sc);
 				return null;
 			}
 		}

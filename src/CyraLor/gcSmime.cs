@@ -216,9 +216,9 @@ namespace CyraLor
                                                 // HTML then refers to it as "cid:<id>", replacing
                                                 // the literal src text everywhere it occurs.
                                                 LObj.ContentId = MimeUtils.GenerateMessageId();
-                                                string oldsrc = "cid:" + LObj.ContentId;
+                                                string newsrc = "cid:" + LObj.ContentId;
                                                 //eine ungestylte URL im HTML ersetzen
-                                                sm.ibodyhtml = sm.ibodyhtml.Replace(att.Value, oldsrc);
+                                                sm.ibodyhtml = sm.ibodyhtml.Replace(att.Value, newsrc);
                                             }
                                         }
                                         catch { }
@@ -266,14 +266,14 @@ namespace CyraLor
             return message;
         }
 
-        private static void AddAddrList(string splitter, bool encrypt, MimeKit.InternetAddressList addresslist)
+        private static void AddAddrList(string addresses, bool encrypt, MimeKit.InternetAddressList addresslist)
         {
-            if (splitter != "")
+            if (addresses != "")
             {
                 MailboxAddress mbcert;
                 // Addresses are split on ',', so a display name that contains a comma becomes two
                 // entries. Entries that don't parse are skipped.
-                string[] multitos = splitter.Split(',');
+                string[] multitos = addresses.Split(',');
                 foreach (string to in multitos)
                 {
                     //Zertifikat von welchen ist nötig
@@ -328,7 +328,7 @@ namespace CyraLor
                 
             try
             {
-                using (ImapClient client = gcImap.ImapConnect9(sc))
+                using (ImapClient client = gcImap.ImapConnect(sc))
                 if (client!=null)
                 {                    
                     MailKit.IMailFolder selfolder = null;
