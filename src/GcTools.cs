@@ -11,9 +11,8 @@ public class gcTools
 		if(sc.iwithlog)
 		{
 			string[] lines = File.ReadAllLines(logfilename);
-			System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>(lines);
 			System.Collections.Generic.List<string> alist = new System.Collections.Generic.List<string>();
-			foreach (var item in list)
+			foreach (var item in lines)
 			{
 				// Every line gets the export time, not the time it was logged, followed by the
 				// suffix, e.g. "2024-…T10:15:00 - IMAP line".

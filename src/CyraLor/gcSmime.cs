@@ -479,8 +479,7 @@ namespace CyraLor
                 MimeMessage message = MimeMessage.Load(sm.imessagefile);                 
                 if (message != null)
                 {                    
-                    string myret = string.Empty;
-                    myret = ConnectAndSend(sc, sm, message);
+                    string myret = ConnectAndSend(sc, sm, message);
                     if (myret != "" && File.Exists(myret))
                     {
                         //Rückgabe mit Zeilenumbruch getrennt: Pfad, Benutzer, Position

@@ -178,7 +178,6 @@ namespace CyraLor
 			serializer.Serialize(writer, obj);
 			// The bytes are read before the writer is closed, because closing the writer also
 			// closes the stream.
-			stream = (MemoryStream)writer.BaseStream;
 			var xml = ByteArrayToStringUtf8(stream.ToArray());
 			writer.Close();
 			stream.Close();
@@ -205,15 +204,13 @@ namespace CyraLor
 		public static string ByteArrayToStringUtf8 (byte[] value)
 		{
 			var encoding = new UTF8Encoding();
-			var s = encoding.GetString(value);
-			return s;
+			return encoding.GetString(value);
 		}
 
 		public static byte[] StringToByteArrayUtf8 (string value)
 		{
 			var encoding = new UTF8Encoding();
-			var data = encoding.GetBytes(value);
-			return data;
+			return encoding.GetBytes(value);
 		}
 
 		/// <summary>
