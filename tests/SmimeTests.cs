@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 // Certificates for alice (sender), bob and carol (recipients), made by openssl and put with their keys
@@ -15,13 +16,24 @@ public class Certificates
 		foreach (string user in new[] { "alice", "bob", "carol" })
 		{
 			string name = Path.Combine(Dir, user);
-			Host.Run("openssl", Dir, "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2",
-				"-subj", "/CN=" + user + "@example.com/emailAddress=" + user + "@example.com", "-keyout", name + ".key", "-out", name + ".crt");
+			do Host.Run("openssl", Dir, "genrsa", "-traditional", "-out", name + ".key", "2048");
+			while (!MonoKeepsKey(name + ".key"));
+			Host.Run("openssl", Dir, "req", "-x509", "-key", name + ".key", "-days", "2",
+				"-subj", "/CN=" + user + "@example.com/emailAddress=" + user + "@example.com", "-out", name + ".crt");
 			Host.Run("openssl", Dir, "pkcs12", "-export", "-in", name + ".crt", "-inkey", name + ".key", "-out", name + ".pfx",
 				"-passout", "pass:pw", "-certpbe", "PBE-SHA1-3DES", "-keypbe", "PBE-SHA1-3DES", "-macalg", "sha1");
 			Host.Run("certmgr", Dir, "-add", "-c", "My", name + ".crt");
 			Host.Run("certmgr", Dir, "-importKey", "-c", "-p", "pw", "My", name + ".pfx");
 		}
+	}
+
+	// Mono's store drops a private key when d, dp, dq or qInv is a byte shorter than usual (about one
+	// key in twenty), and then cannot sign with it; such a key is made again.
+	static bool MonoKeepsKey(string key)
+	{
+		int[] lengths = Regex.Matches(Host.Run("openssl", null, "asn1parse", "-in", key), @"l=\s*(\d+) prim: INTEGER")
+			.Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+		return lengths[3] >= 256 && lengths.Skip(4).All(length => length >= 128);
 	}
 }
 
